@@ -115,9 +115,9 @@ namespace Daldelor.Communication
             {
                 try
                 {
-                    // A socket that is no longer connected is reopened once before sending; a
-                    // failure during send closes it and clears the flag.
-                    if (!clientSocket.Connected) TestConnect();
+                    // A socket that is no longer connected is reopened once before sending, and
+                    // nothing is sent when that fails; a failure during send closes it and clears the flag.
+                    if (!clientSocket.Connected && !TestConnect()) return;
 
                     clientSocket.Send(Command, SocketFlags.None);
                 }

@@ -61,6 +61,15 @@ namespace Daldelor.Communication.Tests
             rj45.SendCommand(command);
             Assert.Equal(command, rj45.GetReceive());
             Assert.True(rj45.IsConnect);
+
+            // A send while a disconnect is under way and the device is gone finds the link closed.
+            Thread disconnecting = new Thread(rj45.DisConnect);
+            disconnecting.Start();
+            Thread.Sleep(200);
+            device.Stop();
+            rj45.SendCommand(command);
+            disconnecting.Join();
+            Assert.False(rj45.IsConnect);
         }
 
         [Fact]
